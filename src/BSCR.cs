@@ -20,6 +20,22 @@ namespace Symbol.BSCR
 		}
 	}
 
+	public class BSCRStatusUpdatedEventArgs : EventArgs
+	{
+		private string _message;
+
+		public string Message
+		{
+			get { return _message; }
+			private set { _message = value; }
+		}
+
+		public BSCRStatusUpdatedEventArgs(string message)
+		{
+			this.Message = message;
+		}
+	}
+
 	public class FingerPrintStateChangedEventArgs : EventArgs
 	{
 		private BSCR.FingerPrintState _state;
@@ -643,14 +659,14 @@ namespace Symbol.BSCR
 		internal static extern BSCR_STATUS BSCR_GetVersionInfo(
 			ref Int32 pMajor,
 			ref Int32 pMinor,
-			[MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.U1)] char[] pFirmwareDate);
+			[Out] [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.U1)] char[] pFirmwareDate);
 
 		[DllImport("BSCR.DLL")]
 		internal static extern BSCR_STATUS BSCR_DownloadFile();
 
 		[DllImport("BSCR.DLL")]
 		internal static extern BSCR_STATUS BSCR_GetDownloadInfo(
-			[MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.U1)] char[] pFilename,
+			[Out] [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.U1)] char[] pFilename,
 			ref Int32 pReceived,
 			ref Int32 pSize);
 

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System;
 using System.Drawing;
+using FingerPrintState = Symbol.BSCR.BSCR.FingerPrintState;
 
 namespace Symbol.BSCR.Internal
 {
@@ -133,9 +134,9 @@ namespace Symbol.BSCR.Internal
                 System.Threading.Thread.Sleep(100);
                 endInitializationTime = DateTime.Now;
             }
-            while (retCode != FingerPrint.FingerPrintReturnCode.SUCCESS && endInitializationTime < startInitializationTime.AddMilliseconds(InitializeTimeoutMilliseconds));
+            while (retCode != FingerPrint.FingerPrintReturnCode.STERR_OK && endInitializationTime < startInitializationTime.AddMilliseconds(InitializeTimeoutMilliseconds));
 
-            if (retCode != FingerPrint.FingerPrintReturnCode.SUCCESS)
+            if (retCode != FingerPrint.FingerPrintReturnCode.STERR_OK)
             {
                 throw new FingerPrintManagerException("Fingerprint reader was not initialized after " + InitializeTimeoutMilliseconds / 1000 + " seconds.", retCode);
             }
@@ -158,7 +159,7 @@ namespace Symbol.BSCR.Internal
             System.Threading.Thread.Sleep(100);
             retCode = FingerPrint.STAuthentify();
             System.Threading.Thread.Sleep(100);
-            if (retCode != FingerPrint.FingerPrintReturnCode.SUCCESS)
+            if (retCode != FingerPrint.FingerPrintReturnCode.STERR_OK)
             {
                 throw new FingerPrintManagerException("Fingerprint reader could not be authenticated.", retCode);
             }
@@ -196,7 +197,7 @@ namespace Symbol.BSCR.Internal
 
             RaiseStatusUpdated("Sensor version: ", Convert.ToInt32(SensorInfo.SensorVersion).ToString());
 
-            if (retCode != FingerPrint.FingerPrintReturnCode.SUCCESS)
+            if (retCode != FingerPrint.FingerPrintReturnCode.STERR_OK)
             {
                 throw new FingerPrintManagerException("Fingerprint reader could not be opened.", retCode);
             }
@@ -222,7 +223,7 @@ namespace Symbol.BSCR.Internal
                     , defaultDeltaX
                     , defaultDeltaY
                 );
-            if (retCode != FingerPrint.FingerPrintReturnCode.SUCCESS)
+            if (retCode != FingerPrint.FingerPrintReturnCode.STERR_OK)
             {
                 throw new FingerPrintManagerException("Fingerprint reader SetWindow() failed.", retCode);
             }
@@ -254,7 +255,7 @@ namespace Symbol.BSCR.Internal
             UInt32 byteArraySize = Convert.ToUInt32((SensorInfo.ImageWidth * SensorInfo.ImageHeight) / defaultDeltaX);
             Byte[] buffer = new Byte[byteArraySize];
             FingerPrint.FingerPrintReturnCode retCode = FingerPrint.STGrabBestSett(buffer, byteArraySize);
-            if (retCode != FingerPrint.FingerPrintReturnCode.SUCCESS)
+            if (retCode != FingerPrint.FingerPrintReturnCode.STERR_OK)
             {
                 buffer = null;
             }
