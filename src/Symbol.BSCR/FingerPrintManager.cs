@@ -39,6 +39,9 @@ namespace Symbol.BSCR.Internal
         [DllImport("coredll.dll", EntryPoint = "CreateDIBSection")]
         private static extern IntPtr CreateDIBSection(IntPtr hdc, [In] ref BITMAPINFO pbmi, uint iUsage, out IntPtr ppvBits, IntPtr hSection, uint dwOffset);
 
+        [DllImport("coredll.dll", EntryPoint = "DeleteObject")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public const int DIB_RGB_COLORS = 0;
 
         public struct BITMAPINFO
@@ -275,7 +278,9 @@ namespace Symbol.BSCR.Internal
             if (pByteArray != null)
             {
                 IntPtr bmpHandle = CreateFingerBitmap(SensorInfo.ImageWidth, SensorInfo.ImageHeight, pByteArray);
-                return Bitmap.FromHbitmap(bmpHandle);
+                Bitmap bitmap = Bitmap.FromHbitmap(bmpHandle);
+                DeleteObject(bmpHandle);
+                return bitmap;
             }
             return null;
         }

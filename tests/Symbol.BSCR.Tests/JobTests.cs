@@ -99,6 +99,7 @@ namespace Symbol.BSCR.Tests
                         Assert.Equal(new[] { image[i], image[i], image[i] }, new[] { pixel.R, pixel.G, pixel.B });
                     }
                 }
+                Assert.Equal(0, Sled.TEST_LiveSections());
             }
         }
 

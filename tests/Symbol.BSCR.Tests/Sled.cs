@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace Symbol.BSCR.Tests
 {
     // A BSCR on a freshly closed sled, with every event it raises recorded,
-    // and the calls that only tests make to the tci.dll stand-in.
+    // and the calls that only tests make to the tci.dll and coredll.dll stand-ins.
     public class Sled : IDisposable
     {
         public const int Width = (int)FingerPrint.MAX_WINDOW_SIZE.XMAX.TCS2C;
@@ -17,6 +17,8 @@ namespace Symbol.BSCR.Tests
         public static extern void TEST_SetSensorPresent(int present);
         [DllImport("tci.dll")]
         public static extern void TEST_LayFinger(byte[] image);
+        [DllImport("coredll.dll")]
+        public static extern int TEST_LiveSections();
 
         public readonly BSCR Bscr;
         public readonly List<BSCR.State> States = new List<BSCR.State>();
