@@ -448,11 +448,12 @@ namespace Symbol.BSCR.Internal
 		private String GetAKUVersion()
 		{
 			RegistryKey myKey = null;
-			String query;
+			String query = "0";
 			try 
 			{
 				myKey = Registry.LocalMachine.OpenSubKey( @"SYSTEM\Versions" );
-				query = (String)myKey.GetValue("Aku");
+				if (myKey != null)
+					query = (String)myKey.GetValue("Aku", query);
 				if (query.StartsWith("."))
 				{
 					query = query.Substring(1);
@@ -472,7 +473,7 @@ namespace Symbol.BSCR.Internal
 			
 			String akuVersion = GetAKUVersion();
 			RaiseStatusUpdated("OS Version: " + akuVersion);
-			if (int.Parse(akuVersion) < 5)
+			if (int.Parse(akuVersion.Split('.')[0]) < 5)
 			{
 				closeMDPChannel();
 			}
@@ -483,7 +484,7 @@ namespace Symbol.BSCR.Internal
 				RaiseStatusUpdated("Powering off BSCR.");
 				try
 				{
-					if (int.Parse(akuVersion) < 5)
+					if (int.Parse(akuVersion.Split('.')[0]) < 5)
 					{
 						powerControlPort.Close();
 						powerControlPort = null;
