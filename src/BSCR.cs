@@ -184,8 +184,8 @@ namespace Symbol.BSCR
 		// get the revision id
 		[DllImport("tci.dll")]
 		public static extern FingerPrintReturnCode STGetTCIRevision(
-			[MarshalAs(UnmanagedType.LPArray, SizeConst = 16)] ref char[] i_pTCIRev,
-			ref string i_szDesc,
+			[Out] [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.U1, SizeConst = 16)] char[] i_pTCIRev,
+			StringBuilder i_szDesc,
 			int DescBufSize);
 
 		// reset sensor
@@ -211,7 +211,7 @@ namespace Symbol.BSCR
 		// report size needed if buffer too small
 		[DllImport("tci.dll")]
 		public static extern FingerPrintReturnCode STGetEntropy(
-			[In] [Out] [MarshalAs(UnmanagedType.LPArray)] ref byte[] apEntropy,
+			[In] [Out] [MarshalAs(UnmanagedType.LPArray)] byte[] apEntropy,
 			[In] [Out] [MarshalAs(UnmanagedType.U4)] ref int apnSize);
 
 		// STGetChipState()
@@ -288,8 +288,11 @@ namespace Symbol.BSCR
 		public struct ReaderListEntry
 		{
 			public int BUSID;
+			[MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U1, SizeConst = MAX_DEVICE_STR_LEN)]
 			public char[] ManufactureString;
+			[MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U1, SizeConst = MAX_DEVICE_STR_LEN)]
 			public char[] DeviceString;
+			[MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U1, SizeConst = MAX_DEVICE_STR_LEN)]
 			public char[] FriendlyNameString;
 		}
 
@@ -299,6 +302,7 @@ namespace Symbol.BSCR
 		public struct ReaderListStruct
 		{
 			public int totalReadersFound;
+			[MarshalAs(UnmanagedType.ByValArray, SizeConst = MAX_NUM_READERS)]
 			public ReaderListEntry[] reader_entry;
 		}
 

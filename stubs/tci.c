@@ -4,14 +4,18 @@
  * of the FingerPrint header (src/BSCR.cs). The algorithm-ID check of STAuthentify
  * is a licence check and stays in force: it refuses every ID.
  *
+ * It also lists its one reader, tells its revision and draws entropy from the
+ * system's random source.
+ *
  * The TEST_ functions are for tests only: they accept authentication, take the
  * sensor away or bring it back, and lay a finger on the sensor or take it off.
  */
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
 enum {
-	STERR_OK = 0, STERR_NOTAUTHORIZED = -1, STERR_NODEVICE = -3,
+	STERR_OK = 0, STERR_NOTAUTHORIZED = -1, STERR_ERROR = -2, STERR_NODEVICE = -3,
 	STERR_BADPARAMETER = -5, STERR_BUFFER_TOO_SMALL = -20,
 	STERR_BAD_DEVICE = -23, STERR_NO_FINGER = -25
 };
@@ -19,6 +23,13 @@ enum {
 #define SENSOR_VERSION 7      /* TCS2C */
 #define SENSOR_WIDTH 208      /* MAX_WINDOW_SIZE.XMAX.TCS2C */
 #define SENSOR_HEIGHT 288     /* MAX_WINDOW_SIZE.YMAX.TCS2C */
+#define MAX_NUM_READERS 5
+#define MAX_DEVICE_STR_LEN 50
+#define TCI_REVISION_LEN 16
+#define ENTROPY_LEN 32
+
+static const char tci_revision[] = "1.0";
+static const char tci_description[] = "TouchChip TCI stand-in";
 
 struct sensor_descr {
 	unsigned char SensorVersion;
@@ -26,9 +37,60 @@ struct sensor_descr {
 	unsigned short ImageHeight;
 };
 
+struct reader_list_entry {
+	int BUSID;
+	char ManufactureString[MAX_DEVICE_STR_LEN];
+	char DeviceString[MAX_DEVICE_STR_LEN];
+	char FriendlyNameString[MAX_DEVICE_STR_LEN];
+};
+
+struct reader_list {
+	int totalReadersFound;
+	struct reader_list_entry reader_entry[MAX_NUM_READERS];
+};
+
 static int absent, accept_authentication;
 static int initialized, authorized, opened;
 static unsigned char *finger;
+
+int STListReaders(struct reader_list *list)
+{
+	memset(list, 0, sizeof *list);
+	if (absent) return STERR_OK;
+	list->totalReadersFound = 1;
+	strcpy(list->reader_entry[0].ManufactureString, "UPEK");
+	strcpy(list->reader_entry[0].DeviceString, "TCS2C");
+	strcpy(list->reader_entry[0].FriendlyNameString, "TouchChip TCS2C");
+	return STERR_OK;
+}
+
+int STGetTCIRevision(char *revision, char *description, int descBufSize)
+{
+	if (descBufSize < (int)sizeof tci_description) return STERR_BUFFER_TOO_SMALL;
+	memset(revision, 0, TCI_REVISION_LEN);
+	strcpy(revision, tci_revision);
+	strcpy(description, tci_description);
+	return STERR_OK;
+}
+
+int STGetEntropy(unsigned char *entropy, int *size)
+{
+	FILE *random;
+	size_t got;
+
+	if (!initialized) return STERR_NODEVICE;
+	if (*size < ENTROPY_LEN) {
+		*size = ENTROPY_LEN;
+		return STERR_BUFFER_TOO_SMALL;
+	}
+	random = fopen("/dev/urandom", "rb");
+	if (!random) return STERR_ERROR;
+	got = fread(entropy, 1, ENTROPY_LEN, random);
+	fclose(random);
+	if (got != ENTROPY_LEN) return STERR_ERROR;
+	*size = ENTROPY_LEN;
+	return STERR_OK;
+}
 
 int STInitialize(void *fingerPresent, void *fingerLeft)
 {
