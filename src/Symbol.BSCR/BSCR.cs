@@ -432,7 +432,7 @@ namespace Symbol.BSCR
         {
             try
             {
-                char[] name = new char[64];
+                char[] name = new char[BSCRDLL.BSCR_MAX_FILENAME_LEN];
                 int received = 0;
                 int size = 0;
 
@@ -469,7 +469,7 @@ namespace Symbol.BSCR
         {
             try
             {
-                char[] fDate = new char[16];
+                char[] fDate = new char[BSCRDLL.BSCR_MAX_FIRMWARE_DATE_LEN];
                 Status stat = (Status)BSCRDLL.BSCR_GetVersionInfo(ref major, ref minor, fDate);
                 firmwareDate = new string(fDate);
                 versionText = major + "." + minor;

@@ -21,8 +21,8 @@ namespace Symbol.BSCR.Internal
 		{
 			reqState = BSCR.State.CLOSED;
 			curState = BSCR.State.CLOSED;
-			reqPeripheral = (BSCR.Peripheral)0;
-            curPeripheral = (BSCR.Peripheral)0;
+			reqPeripheral = (BSCR.Peripheral)BSCR.NO_PERIPHERAL;
+            curPeripheral = (BSCR.Peripheral)BSCR.NO_PERIPHERAL;
 			fVersionReq = false;
 			fVersionCmplt = false;
 			fDownloadReq = false;
@@ -319,9 +319,9 @@ namespace Symbol.BSCR.Internal
 							{
 								status = powerOff();
 							}
-							if (status == 0)
+							if (status == BSCR.Status.S_SUCCESS)
 								status = open();
-							if (status == 0)
+							if (status == BSCR.Status.S_SUCCESS)
 								status = enableFPReader();
 						}
 						break;
@@ -334,9 +334,9 @@ namespace Symbol.BSCR.Internal
 							{
 								status = powerOff();
 							}
-							if (status == 0)
+							if (status == BSCR.Status.S_SUCCESS)
 								status = open();							
-							if (status == 0)
+							if (status == BSCR.Status.S_SUCCESS)
 								status = enableBothReader();
 						}
 						break;
@@ -349,9 +349,9 @@ namespace Symbol.BSCR.Internal
 							{
 								status = powerOff();
 							}
-							if (status == 0)
+							if (status == BSCR.Status.S_SUCCESS)
 								status = open();
-							if (status == 0)
+							if (status == BSCR.Status.S_SUCCESS)
 								status = enableSCReader();
 						}
 						break;
@@ -365,7 +365,7 @@ namespace Symbol.BSCR.Internal
 							{
 								status = powerOff();
 							}
-							if (status == 0)
+							if (status == BSCR.Status.S_SUCCESS)
 								status = open();
 						}
 						break;
@@ -379,7 +379,7 @@ namespace Symbol.BSCR.Internal
 							{
 								status = powerOff();
 							}
-							if (status == 0)
+							if (status == BSCR.Status.S_SUCCESS)
 								status = open();
 						}
 						break;
@@ -411,11 +411,11 @@ namespace Symbol.BSCR.Internal
 		private BSCR.Status open()
 		{
 			BSCR.Status status = powerOn();
-			if (status == 0)
+			if (status == BSCR.Status.S_SUCCESS)
 				status = openMDPChannel();
-			if ((status == 0) && fVersionReq && !fVersionCmplt)
+			if ((status == BSCR.Status.S_SUCCESS) && fVersionReq && !fVersionCmplt)
 				status = getVersion();
-			if ((status == 0) && fDownloadReq && !fDownloadCmplt)
+			if ((status == BSCR.Status.S_SUCCESS) && fDownloadReq && !fDownloadCmplt)
 				status = downloadFile();
 			return status;
 		}
@@ -423,7 +423,7 @@ namespace Symbol.BSCR.Internal
 		private BSCR.Status close()
 		{
 			BSCR.Status status = powerOff();
-			if (status == 0)
+			if (status == BSCR.Status.S_SUCCESS)
 			{
 				fVersionCmplt = false;
 				fDownloadCmplt = false;
@@ -431,7 +431,7 @@ namespace Symbol.BSCR.Internal
 				VersionMinor = 0;
 				serialNumber = 0;
 				FirmwareDate = "";
-				reqPeripheral = (BSCR.Peripheral)0;
+				reqPeripheral = (BSCR.Peripheral)BSCR.NO_PERIPHERAL;
 				if (powerNotificationsOn == true)
 				{
 					unitPowerManager.DisableNotifications();
@@ -489,7 +489,7 @@ namespace Symbol.BSCR.Internal
 						powerControlPort.Close();
 						powerControlPort = null;
 					}
-					curPeripheral = (BSCR.Peripheral)0;
+					curPeripheral = (BSCR.Peripheral)BSCR.NO_PERIPHERAL;
 					setState(BSCR.State.SUSPENDED);
 					status = BSCR.Status.S_SUCCESS;
 				}
@@ -595,7 +595,7 @@ namespace Symbol.BSCR.Internal
 
 			if (status ==BSCR.Status.S_SUCCESS)
 			{				
-				dataPort = new MDPSerialPort(DataPortName, 115200);
+				dataPort = new MDPSerialPort(DataPortName, BSCR7000.DefaultBaudRate);
 				try
 				{
 					dataPort.Open();
@@ -715,7 +715,7 @@ namespace Symbol.BSCR.Internal
 				case BSCR.State.OPEN:
 					setState(BSCR.State.FP_OPENING);
 					status = BSCR.Status.E_NOT_READY;
-					SendBSCR7000ActivatePeripheral(0x03);
+					SendBSCR7000ActivatePeripheral(BSCR7000.MessageValues.BSCR7000.ActivatePeripheral.UPEKNoCypress);
 					closeMDPChannel();
 					setState(BSCR.State.FP_ENABLED);
 					curPeripheral = BSCR.Peripheral.FP_READER;
@@ -744,7 +744,7 @@ namespace Symbol.BSCR.Internal
 				case BSCR.State.OPEN:
 					setState(BSCR.State.BOTH_OPENING);
 					status = BSCR.Status.E_NOT_READY;
-					SendBSCR7000ActivatePeripheral(0x05);
+					SendBSCR7000ActivatePeripheral(BSCR7000.MessageValues.BSCR7000.ActivatePeripheral.BothNoCypress);
 					closeMDPChannel();
 					setState(BSCR.State.BOTH_ENABLED);
 					curPeripheral = BSCR.Peripheral.BOTH_READER;
@@ -773,7 +773,7 @@ namespace Symbol.BSCR.Internal
 				case BSCR.State.OPEN:
 					setState(BSCR.State.SC_OPENING);
 					status = BSCR.Status.E_NOT_READY;
-					SendBSCR7000ActivatePeripheral(0x04);
+					SendBSCR7000ActivatePeripheral(BSCR7000.MessageValues.BSCR7000.ActivatePeripheral.SCRNoCypress);
 					closeMDPChannel();
 					setState(BSCR.State.SC_ENABLED);
 					curPeripheral = BSCR.Peripheral.SC_READER;
@@ -795,30 +795,30 @@ namespace Symbol.BSCR.Internal
 			byte[] data = msg.Data;
 			byte port = msg.Port;
 
-			if (port != 0x00)
+			if (port != BSCR7000.MDPPorts.BSCR7000)
 				return;
 
 			switch (data[0])
 			{
-				case 0x00:
+				case BSCR7000.MessageIDs.BSCR7000.NULL:
 					HandleBSCR7000NullMsg(data);
 					break;
-				case 0x02:
+				case BSCR7000.MessageIDs.BSCR7000.VersionResponse:
 					HandleBSCR7000VersionResponseMsg(data);
 					break;
-				case 0x03:
+				case BSCR7000.MessageIDs.BSCR7000.Event:
 					HandleBSCR7000EventMsg(data);
 					break;
-				case 0x05:
+				case BSCR7000.MessageIDs.BSCR7000.FileUploadResponse:
 					HandleBSCR7000FileUploadResponseMsg(data);
 					break;
-				case 0x07:
+				case BSCR7000.MessageIDs.BSCR7000.FileDownloadResponse:
 					HandleBSCR7000FileDownloadResponseMsg(data);
 					break;
-				case 0x08:
+				case BSCR7000.MessageIDs.BSCR7000.FileDataTransfer:
 					HandleBSCR7000FileDataTransferMsg(data);
 					break;
-				case 0x09:
+				case BSCR7000.MessageIDs.BSCR7000.FileDataResponse:
 					HandleBSCR7000FileDataResponseMsg(data);
 					break;
 				default:
@@ -835,19 +835,19 @@ namespace Symbol.BSCR.Internal
 		private void HandleBSCR7000VersionResponseMsg(byte[] data)
 		{
 			bool newInfo = false;
-			if (VersionMajor != (int)(data[2] >> 4))
+			if (VersionMajor != (data[2] >> 4))
 			{
-				VersionMajor = (int)(data[2] >> 4);
+				VersionMajor = (data[2] >> 4);
 				newInfo = true;
 			}
-			if (VersionMinor != (int)(data[2] & 0x0f))
+			if (VersionMinor != (data[2] & 0x0f))
 			{
-				VersionMinor = (int)(data[2] & 0x0f);
+				VersionMinor = (data[2] & 0x0f);
 				newInfo = true;
 			}
-			if (FirmwareDate != System.Text.Encoding.ASCII.GetString(data, 3, 12))
+			if (FirmwareDate != System.Text.Encoding.ASCII.GetString(data, 3, BSCR7000.VersionStringLength))
 			{
-				FirmwareDate = System.Text.Encoding.ASCII.GetString(data, 3, 12);
+				FirmwareDate = System.Text.Encoding.ASCII.GetString(data, 3, BSCR7000.VersionStringLength);
 				newInfo = true;
 			}
 			uint tempSerialNumber = (uint)data[15] << 8;
@@ -917,14 +917,14 @@ namespace Symbol.BSCR.Internal
 			RaiseStatusUpdated("--------------------------------");
 			switch (data[2])
 			{
-				case 0x00:
+				case BSCR7000.MessageValues.BSCR7000.FileDownloadResponse.Status.OK:
 					DownloadFileSize = (int)StoreFetch.FetchUInt32(data, StoreFetch.Endian.MSBFirst, 3);
 					downloadFileChecksumRead = StoreFetch.FetchUInt32(data, StoreFetch.Endian.MSBFirst, 7);
 					DownloadFileReceived = 0;
 					downloadFileData = new byte[DownloadFileSize];
 					downloadFileDataIndex = 0;
 					break;
-				case 0x01:
+				case BSCR7000.MessageValues.BSCR7000.FileDownloadResponse.Status.NoFile:
 					RaiseStatusUpdated("No file to download");
 					fDownloadCmplt = true;
 					mgrSemaphore.Set();
@@ -972,7 +972,7 @@ namespace Symbol.BSCR.Internal
 					}
 				}
 
-				SendBSCR7000FileDataResponse(0x00);
+				SendBSCR7000FileDataResponse(BSCR7000.MessageValues.BSCR7000.FileDataResponse.Status.Next);
 
 				if (DownloadFileReceived == DownloadFileSize)
 				{
@@ -1011,7 +1011,7 @@ namespace Symbol.BSCR.Internal
 			}
 			else
 			{
-				SendBSCR7000FileDataResponse(0x01);
+				SendBSCR7000FileDataResponse(BSCR7000.MessageValues.BSCR7000.FileDataResponse.Status.Sequence);
 				RaiseStatusUpdated("Download File sequence error");
 				fDownloadCmplt = true;
 				mgrSemaphore.Set();
@@ -1032,9 +1032,9 @@ namespace Symbol.BSCR.Internal
 
 			if (dataPort == null) return;
 
-			data[0] = 0x01;
+			data[0] = BSCR7000.MessageIDs.BSCR7000.VersionRequest;
 			data[1] = 0x00;
-			dataPort.Send(new MDPMessage((byte)0x00, data));
+			dataPort.Send(new MDPMessage(BSCR7000.MDPPorts.BSCR7000, data));
 
 			RaiseStatusUpdated("Requesting version information ...");
 		}
@@ -1045,9 +1045,9 @@ namespace Symbol.BSCR.Internal
 
 			if (dataPort == null) return;
 
-			data[0] = 0x06;
+			data[0] = BSCR7000.MessageIDs.BSCR7000.FileDownloadRequest;
 			data[1] = 0x00;
-			dataPort.Send(new MDPMessage((byte)0x00, data));
+			dataPort.Send(new MDPMessage(BSCR7000.MDPPorts.BSCR7000, data));
 
 			RaiseStatusUpdated("Requesting calibration download ...");
 		}
@@ -1058,10 +1058,10 @@ namespace Symbol.BSCR.Internal
 
 			if (dataPort == null) return;
 
-			data[0] = 0x0B;
+			data[0] = BSCR7000.MessageIDs.BSCR7000.ActivatePeripheral;
 			data[1] = cmd;
 			data[2] = 0x00;
-			dataPort.Send(new MDPMessage((byte)0x00, data));
+			dataPort.Send(new MDPMessage(BSCR7000.MDPPorts.BSCR7000, data));
 
 			RaiseStatusUpdated("Sent peripheral activation cmd: " + cmd.ToString());
 		}
@@ -1072,11 +1072,11 @@ namespace Symbol.BSCR.Internal
 
 			if (dataPort == null) return;
 
-			data[0] = 0x09;
+			data[0] = BSCR7000.MessageIDs.BSCR7000.FileDataResponse;
 			data[1] = downloadFileSequence;
 			data[2] = status;
 			data[3] = 0x00;
-			dataPort.Send(new MDPMessage((byte)0x00, data));
+			dataPort.Send(new MDPMessage(BSCR7000.MDPPorts.BSCR7000, data));
 		}
 	}
 }

@@ -52,11 +52,11 @@ namespace Symbol.BSCR.Internal
 
                 if (this.m_message != null)
                 {
-                    result = new byte[this.m_message.Length - 3];
+                    result = new byte[this.m_message.Length - MDPMessage.IndexData];
 
                     for (int k = 0; k < result.Length; k++)
                     {
-                        result[k] = this.m_message[3 + k];
+                        result[k] = this.m_message[MDPMessage.IndexData + k];
                     }
                 }
 
@@ -71,7 +71,7 @@ namespace Symbol.BSCR.Internal
 
         internal int DataLength
         {
-            get { return this.m_message.Length - 3; }
+            get { return this.m_message.Length - MDPMessage.IndexData; }
         }
 
         internal int MessageLength
@@ -83,7 +83,7 @@ namespace Symbol.BSCR.Internal
         #region Create
         protected void Create(byte port, byte[] data)
         {
-            int length = 3;
+            int length = MDPMessage.IndexData;
 
             if (data != null)
             {
@@ -106,7 +106,7 @@ namespace Symbol.BSCR.Internal
             }
             else
             {
-                this.m_message[MDPMessage.IndexLength] = (byte)0;
+                this.m_message[MDPMessage.IndexLength] = 0;
             }
         }
         #endregion
