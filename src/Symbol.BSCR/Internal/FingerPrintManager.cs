@@ -99,12 +99,12 @@ namespace Symbol.BSCR.Internal
                         ReaderYmax = Convert.ToInt32(FingerPrint.MAX_WINDOW_SIZE.YMAX.TCS2A);
                         break;
                     case FingerPrint.SENSOR_VERSION.TCS1C:
-                        ReaderXmax = Convert.ToInt32(FingerPrint.MAX_WINDOW_SIZE.XMAX.TCS1A);
-                        ReaderYmax = Convert.ToInt32(FingerPrint.MAX_WINDOW_SIZE.YMAX.TCS1A);
+                        ReaderXmax = Convert.ToInt32(FingerPrint.MAX_WINDOW_SIZE.XMAX.TCS1C);
+                        ReaderYmax = Convert.ToInt32(FingerPrint.MAX_WINDOW_SIZE.YMAX.TCS1C);
                         break;
                     case FingerPrint.SENSOR_VERSION.TCS2C:
-                        ReaderXmax = Convert.ToInt32(FingerPrint.MAX_WINDOW_SIZE.XMAX.TCS2A);
-                        ReaderYmax = Convert.ToInt32(FingerPrint.MAX_WINDOW_SIZE.YMAX.TCS2A);
+                        ReaderXmax = Convert.ToInt32(FingerPrint.MAX_WINDOW_SIZE.XMAX.TCS2C);
+                        ReaderYmax = Convert.ToInt32(FingerPrint.MAX_WINDOW_SIZE.YMAX.TCS2C);
                         break;
                 }
             }
@@ -309,7 +309,7 @@ namespace Symbol.BSCR.Internal
                 {
                     myBitmap.cols[i] = MAKERGB(i, i, i);
                 }
-                IntPtr InMemoryBitmap = (CreateDIBSection(IntPtr.Zero, ref myBitmap, DIB_RGB_COLORS, out pImageBits, IntPtr.Zero, 0));
+                IntPtr InMemoryBitmap = CreateDIBSection(IntPtr.Zero, ref myBitmap, DIB_RGB_COLORS, out pImageBits, IntPtr.Zero, 0);
                 Marshal.Copy(Image, 0, pImageBits, Math.Min(Image.Length, ImageWidth * ImageHeight));
                 return InMemoryBitmap;
             }
