@@ -3,7 +3,7 @@ using Symbol.BSCR;
 
 namespace Symbol.BSCR.Example
 {
-    // Runs every job of the BSCR class once and prints what comes back.
+    // Runs every operation of the BSCR class once and prints what comes back.
     class Program
     {
         static void Main()

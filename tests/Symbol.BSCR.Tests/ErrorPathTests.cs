@@ -2,8 +2,8 @@ using Xunit;
 
 namespace Symbol.BSCR.Tests
 {
-    // The rules and error paths that the jobs rest on.
-    public class RuleTests
+    // The checks and error paths beneath those operations.
+    public class ErrorPathTests
     {
         [Fact]
         public void EnableBeforeOpenIsNotReady()

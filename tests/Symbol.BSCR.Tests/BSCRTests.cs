@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Symbol.BSCR.Tests
 {
-    // One test for each job of the BSCR class.
-    public class JobTests
+    // One test for each operation that the BSCR class offers.
+    public class BSCRTests
     {
         [Fact]
         public void OpenAndClose()
